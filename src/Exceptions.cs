@@ -87,4 +87,58 @@ namespace Nokia.Wezen.Connectivity.Messaging
         {
         }
     }
+
+    /// <summary>
+    /// Thrown when the shared instances are handled simultaneously.
+    /// </summary>
+    [Serializable]
+    public class SimultaneousResourceHandlingException : Exception
+    {
+        /// <summary>
+        /// CreateInstance and ReleaseInstance throw this when the lock of the shared instance table
+        /// cannot be taken within its 5000 ms timeout.
+        /// </summary>
+        public SimultaneousResourceHandlingException()
+        {
+        }
+
+        public SimultaneousResourceHandlingException(string message) : base(message)
+        {
+        }
+
+        public SimultaneousResourceHandlingException(string message, Exception inner) : base(message, inner)
+        {
+        }
+
+        protected SimultaneousResourceHandlingException(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Thrown when the connection is not of the type needed.
+    /// </summary>
+    [Serializable]
+    public class WrongConnectionTypeException : Exception
+    {
+        /// <summary>
+        /// Initialize throws this for a connection that is no IWezenFuseConnection; the message
+        /// names the type needed.
+        /// </summary>
+        public WrongConnectionTypeException()
+        {
+        }
+
+        public WrongConnectionTypeException(string message) : base(message)
+        {
+        }
+
+        public WrongConnectionTypeException(string message, Exception inner) : base(message, inner)
+        {
+        }
+
+        protected WrongConnectionTypeException(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+        }
+    }
 }

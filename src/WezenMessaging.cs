@@ -102,10 +102,8 @@ namespace Nokia.Wezen.Connectivity.Messaging
             messageStream.ClearReceiveBuffer();
 
             // The counter is static, so ids are unique across all connections, not per connection;
-            // it is only touched while this instance's send lock is held, so two instances can
-            // race on it.
-            req.Id = messageIdCounter;
-            messageIdCounter++;
+            // instances send on their own threads, so it is taken and advanced in one atomic step.
+            req.Id = Interlocked.Increment(ref messageIdCounter) - 1;
 
             // The request is serialized after the id is set so the sent JSON carries that id; it
             // is then encoded as ASCII, so characters outside ASCII are sent as '?'.
@@ -284,13 +282,12 @@ namespace Nokia.Wezen.Connectivity.Messaging
                 }
 
                 // Error is expected in the form {code: x, message: y}.
-                string[] errorParts = response.Error.ToString().Split(',');
-                // For an error such as {code: -32601, message: Method not found} the split on ','
-                // and then ':' gives code "-32601" and message " Method not found"; a comma inside
-                // the message or a missing ':' makes these indexes throw IndexOutOfRangeException
-                // instead.
-                string errorCode = errorParts[0].Split(':')[1].Trim();
-                string errorMessage = errorParts[1].Split(':')[1].Trim('}');
+                string[] errorParts = response.Error.ToString().Split(',', 2);
+                // For an error such as {code: -32601, message: Method not found} the split on the
+                // first ',' and then the first ':' gives code "-32601" and message
+                // " Method not found"; a ',' or ':' inside the message stays part of it.
+                string errorCode = errorParts[0].Split(':', 2)[1].Trim();
+                string errorMessage = errorParts[1].Split(':', 2)[1].Trim('}');
 
                 Tracer<WezenMessaging>.WriteError(MethodBase.GetCurrentMethod().Name + ": Invalid response from device: " + JsonConvert.SerializeObject(response) + " " + errorMessage + " " + errorCode);
                 throw new InvalidResponseParametersException("Invalid response from device: " + errorMessage + "error code: " + errorCode);

@@ -121,9 +121,9 @@ namespace Nokia.Wezen.Connectivity.Messaging
             return message;
         }
 
-        private delegate object SendAndReceiveDelegate(JsonRpcRequest o1, TimeSpan o2);
-        private delegate void SendDelegate(JsonRpcRequest o1, TimeSpan o2);
-        private delegate void SendDelegate2(RawMessage o1, TimeSpan o2);
+        private delegate object SendAndReceiveDelegate(JsonRpcRequest req, TimeSpan timeSpan);
+        private delegate void SendDelegate(JsonRpcRequest req, TimeSpan timeSpan);
+        private delegate void SendRawMessageDelegate(RawMessage request, TimeSpan timeSpan);
 
         #endregion
 
@@ -343,7 +343,7 @@ namespace Nokia.Wezen.Connectivity.Messaging
         {
             if (InvokeRequired)
             {
-                Invoke(new SendDelegate2(Send), new object[] { request, timeSpan });
+                Invoke(new SendRawMessageDelegate(Send), new object[] { request, timeSpan });
                 return;
             }
 

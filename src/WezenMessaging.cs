@@ -324,8 +324,7 @@ namespace Nokia.Wezen.Connectivity.Messaging
             try
             {
                 Tracer<WezenMessaging>.WriteInformation(MethodBase.GetCurrentMethod().Name + ": ");
-                ASCIIEncoding encoding;
-                string sentMessage = SendMessage(req, timeSpan, out encoding);
+                string sentMessage = SendMessage(req, timeSpan, out _);
                 Tracer<WezenMessaging>.WriteInformation(MethodBase.GetCurrentMethod().Name + ": " + "Wezen: Mode change message to send: " + sentMessage);
             }
             finally
